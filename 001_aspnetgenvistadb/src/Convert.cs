@@ -76,6 +76,10 @@ namespace aspnet_genvistadb
     {
         None,
         Closed,
-        Open
+        Open,
+        /// <summary>
+        /// A step that has sub-steps and has not been opened: only their count is shown.
+        /// </summary>
+        CountOnly
     }
 }

@@ -34,7 +34,8 @@ namespace aspnet_genvistadb
 			public virtual void UpdateListView(ListView list)
 			{
 				// This looks the item up by its Name, which CreateItem set to Key. An item that
-				// was never added through a New* event is not found here.
+				// was never added through a New* event is not found here, and a sub-step's item
+				// is looked up in its parent's group instead, as the list shows it only when open.
 				ListViewItem item = list.Items[Key];
 				this.UpdateItem(item);
 			}
@@ -132,9 +133,8 @@ namespace aspnet_genvistadb
 
 			public override void UpdateListView(ListView list)
 			{
-				base.UpdateListView(list);
-
 				ListViewItem parent = list.Items[this.ParentKey];
+				this.UpdateItem(parent.Group.Items[this.Key]);
 
 				long subTotal = 0;
 				bool subFinal = true;

@@ -452,8 +452,8 @@ namespace InstallDesigner
 
 
 		/// <summary>
-		/// An exact, case-sensitive name match. The braced GUIDs compared here are produced by the
-		/// same ToString("B") call used at install time, so the casing agrees.
+		/// A name match that ignores case, as registry key names do; a registry may give the names
+		/// back in another case than they were created in.
 		/// </summary>
 		private bool IsSubKeyExist(RegistryKey key, string subKey)
 		{
@@ -465,7 +465,7 @@ namespace InstallDesigner
 				{	
 					// The check is needed because DeleteSubKeyTree throws when the key is absent,
 					// and one throw would abort the remaining removals in the outer try.
-					if (string.Compare(subKeyName, subKey) == 0)
+					if (string.Compare(subKeyName, subKey, true) == 0)
 						return true;
 				}
 			}
