@@ -165,15 +165,15 @@ namespace VistaDB.DDA
 		{
 			TableData data = this._tables[name];
 			TableStructure altered = Storage.Copy((TableStructure)schema);
+			int[] previous = altered.Columns.Select(column => data.Schema.IndexOf(column.Name)).ToArray();
 			List<object[]> rows = new List<object[]>();
 			foreach (object[] row in data.Rows)
 			{
-				object[] values = new object[altered.Columns.Count];
+				object[] values = new object[previous.Length];
 				for (int index = 0; index < values.Length; index++)
 				{
-					int old = data.Schema.IndexOf(altered.Columns[index].Name);
-					if (old >= 0)
-						values[index] = Storage.Convert(row[old], altered.Columns[index].Type);
+					if (previous[index] >= 0)
+						values[index] = Storage.Convert(row[previous[index]], altered.Columns[index].Type);
 				}
 				rows.Add(values);
 			}
@@ -220,7 +220,11 @@ namespace VistaDB.DDA
 
 		public IVistaDBColumnAttributes this[string name]
 		{
-			get { return this.Columns.Find(delegate(ColumnAttributes column) { return column.Name == name; }); }
+			get
+			{
+				int index = this.IndexOf(name);
+				return (index >= 0) ? this.Columns[index] : null;
+			}
 		}
 
 		/// <summary>
@@ -481,6 +485,11 @@ namespace VistaDB.DDA
 
 		public string ActiveIndex { get { return this._activeIndex; } set { this._activeIndex = value; } }
 
+		private string[] KeyColumns(string indexName)
+		{
+			return this._data.Schema.FindIndex(indexName, this._temporary).KeyExpression.Split(';');
+		}
+
 		/// <summary>
 		/// An empty row of the active index's key columns.
 		/// </summary>
@@ -488,7 +497,7 @@ namespace VistaDB.DDA
 		{
 			get
 			{
-				string[] names = this._data.Schema.FindIndex(this._activeIndex, this._temporary).KeyExpression.Split(';');
+				string[] names = this.KeyColumns(this._activeIndex);
 				return new Row(names, new object[names.Length]);
 			}
 		}
@@ -498,7 +507,7 @@ namespace VistaDB.DDA
 		/// </summary>
 		public bool Find(IVistaDBRow key, string indexName, bool partialMatching, bool softPosition)
 		{
-			string[] names = this._data.Schema.FindIndex(indexName, this._temporary).KeyExpression.Split(';');
+			string[] names = this.KeyColumns(indexName);
 			int[] columns = names.Select(name => this._data.Schema.IndexOf(name)).ToArray();
 			for (int row = 0; row < this._data.Rows.Count; row++)
 			{
