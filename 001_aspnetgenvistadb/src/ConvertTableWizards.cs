@@ -570,26 +570,32 @@ namespace aspnet_genvistadb
             Dictionary<string, object> context = new Dictionary<string, object>();
             using (IVistaDBTable dbTable = database.OpenTable(table.Name, true, false))
             {
-                dbTable.First();
-                while (!dbTable.EndOfTable)
+                try
                 {
-                    IVistaDBRow row = dbTable.CurrentRow;
-                    // The relationship sync is written first in the OR so it runs for every row.
-                    // With the order reversed, it would be skipped once an identity value was set.
-                    bool hasChnages = IdentifyRow(table, row, database, context);
-                    //SyncReltationshipByGuid
-                    hasChnages = SyncReltationshipByGuid(table, row, database, context) || hasChnages;
-
-                    if (hasChnages)
+                    dbTable.First();
+                    while (!dbTable.EndOfTable)
                     {
-                        dbTable.CurrentRow = row;
-                        dbTable.Post();
-                        updateCount++;
+                        IVistaDBRow row = dbTable.CurrentRow;
+                        // The relationship sync is written first in the OR so it runs for every row.
+                        // With the order reversed, it would be skipped once an identity value was set.
+                        bool hasChnages = IdentifyRow(table, row, database, context);
+                        //SyncReltationshipByGuid
+                        hasChnages = SyncReltationshipByGuid(table, row, database, context) || hasChnages;
+
+                        if (hasChnages)
+                        {
+                            dbTable.CurrentRow = row;
+                            dbTable.Post();
+                            updateCount++;
+                        }
+                        dbTable.Next();
                     }
-                    dbTable.Next();
                 }
-                // Closes the related tables before the using block disposes this one.
-                CleanupRelationshipSyncContext(context);
+                finally
+                {
+                    // Closes the related tables before the using block disposes this one.
+                    CleanupRelationshipSyncContext(context);
+                }
             }
             return updateCount;
         }
@@ -606,23 +612,29 @@ namespace aspnet_genvistadb
             Dictionary<string, object> context = new Dictionary<string, object>();
             using (IVistaDBTable dbTable = database.OpenTable(table.Name, true, false))
             {
-                dbTable.First();
-                while (!dbTable.EndOfTable)
+                try
                 {
-                    IVistaDBRow row = dbTable.CurrentRow;
-                    bool hasChnages = IdentifyRow(table, row, database, context);
-                    //SyncReltationshipByGuid
-                    hasChnages = SyncReltationshipByGuid(table, row, database, context) || hasChnages;
-
-                    if (hasChnages)
+                    dbTable.First();
+                    while (!dbTable.EndOfTable)
                     {
-                        dbTable.CurrentRow = row;
-                        dbTable.Post();
-                        updateCount++;
+                        IVistaDBRow row = dbTable.CurrentRow;
+                        bool hasChnages = IdentifyRow(table, row, database, context);
+                        //SyncReltationshipByGuid
+                        hasChnages = SyncReltationshipByGuid(table, row, database, context) || hasChnages;
+
+                        if (hasChnages)
+                        {
+                            dbTable.CurrentRow = row;
+                            dbTable.Post();
+                            updateCount++;
+                        }
+                        dbTable.Next();
                     }
-                    dbTable.Next();
                 }
-                CleanupRelationshipSyncContext(context);
+                finally
+                {
+                    CleanupRelationshipSyncContext(context);
+                }
             }
             return updateCount;
         }
@@ -639,23 +651,29 @@ namespace aspnet_genvistadb
             Dictionary<string, object> context = new Dictionary<string, object>();
             using (IVistaDBTable dbTable = database.OpenTable(table.Name, true, false))
             {
-                dbTable.First();
-                while (!dbTable.EndOfTable)
+                try
                 {
-                    IVistaDBRow row = dbTable.CurrentRow;
-                    bool hasChnages = IdentifyRow(table, row, database, context);
-                    //SyncReltationshipByGuid
-                    hasChnages = SyncReltationshipByGuid(table, row, database, context) || hasChnages;
-
-                    if (hasChnages)
+                    dbTable.First();
+                    while (!dbTable.EndOfTable)
                     {
-                        dbTable.CurrentRow = row;
-                        dbTable.Post();
-                        updateCount++;
+                        IVistaDBRow row = dbTable.CurrentRow;
+                        bool hasChnages = IdentifyRow(table, row, database, context);
+                        //SyncReltationshipByGuid
+                        hasChnages = SyncReltationshipByGuid(table, row, database, context) || hasChnages;
+
+                        if (hasChnages)
+                        {
+                            dbTable.CurrentRow = row;
+                            dbTable.Post();
+                            updateCount++;
+                        }
+                        dbTable.Next();
                     }
-                    dbTable.Next();
                 }
-                CleanupRelationshipSyncContext(context);
+                finally
+                {
+                    CleanupRelationshipSyncContext(context);
+                }
             }
             return updateCount;
         }
@@ -672,23 +690,29 @@ namespace aspnet_genvistadb
             Dictionary<string, object> context = new Dictionary<string, object>();
             using (IVistaDBTable dbTable = database.OpenTable(table.Name, true, false))
             {
-                dbTable.First();
-                while (!dbTable.EndOfTable)
+                try
                 {
-                    IVistaDBRow row = dbTable.CurrentRow;
-                    bool hasChnages = IdentifyRow(table, row, database, context);
-                    //SyncReltationshipByGuid
-                    hasChnages = SyncReltationshipByGuid(table, row, database, context) || hasChnages;
-
-                    if (hasChnages)
+                    dbTable.First();
+                    while (!dbTable.EndOfTable)
                     {
-                        dbTable.CurrentRow = row;
-                        dbTable.Post();
-                        updateCount++;
+                        IVistaDBRow row = dbTable.CurrentRow;
+                        bool hasChnages = IdentifyRow(table, row, database, context);
+                        //SyncReltationshipByGuid
+                        hasChnages = SyncReltationshipByGuid(table, row, database, context) || hasChnages;
+
+                        if (hasChnages)
+                        {
+                            dbTable.CurrentRow = row;
+                            dbTable.Post();
+                            updateCount++;
+                        }
+                        dbTable.Next();
                     }
-                    dbTable.Next();
                 }
-                CleanupRelationshipSyncContext(context);
+                finally
+                {
+                    CleanupRelationshipSyncContext(context);
+                }
             }
             return updateCount;
         }
@@ -770,32 +794,38 @@ namespace aspnet_genvistadb
 
             using (IVistaDBTable dbTable = database.OpenTable(table.Name, true, false))
             {
-                dbTable.First();
-                while (!dbTable.EndOfTable)
+                try
                 {
-                    IVistaDBRow row = dbTable.CurrentRow;
-                    // The sync runs before the split, so rows queued for insert already carry the
-                    // synced RowId values.
-                    bool hasChnages = SyncReltationshipByGuid(table, row, database, context); 
-
-                    if (needSqlStreaming)
+                    dbTable.First();
+                    while (!dbTable.EndOfTable)
                     {
-                        // The split is written first in the OR so it runs even when the sync made
-                        // no change.
-                        hasChnages = NormalizeSqlProperty(table, row, database, context) || hasChnages;
-                    }
+                        IVistaDBRow row = dbTable.CurrentRow;
+                        // The sync runs before the split, so rows queued for insert already carry the
+                        // synced RowId values.
+                        bool hasChnages = SyncReltationshipByGuid(table, row, database, context); 
 
-                    if (hasChnages)
-                    {
-                        dbTable.CurrentRow = row;
-                        dbTable.Post();
-                        updateCount++;
+                        if (needSqlStreaming)
+                        {
+                            // The split is written first in the OR so it runs even when the sync made
+                            // no change.
+                            hasChnages = NormalizeSqlProperty(table, row, database, context) || hasChnages;
+                        }
+
+                        if (hasChnages)
+                        {
+                            dbTable.CurrentRow = row;
+                            dbTable.Post();
+                            updateCount++;
+                        }
+                        dbTable.Next();
                     }
-                    dbTable.Next();
                 }
-                // Closes the related tables before the inserts. Inserts are deferred to here so
-                // new rows are not visited again by the scan.
-                CleanupRelationshipSyncContext(context);
+                finally
+                {
+                    // Closes the related tables before the inserts. Inserts are deferred to here so
+                    // new rows are not visited again by the scan.
+                    CleanupRelationshipSyncContext(context);
+                }
 
                 //do any insert if needed
                 if (needSqlStreaming)

@@ -828,12 +828,28 @@ namespace aspnet_genvistadb
 				}
 			}
 
+			// Each table counts itself and every table that depends on it, directly or through
+			// others, once.
+			Dictionary<ISchemaTable, int> ranks = new Dictionary<ISchemaTable, int>();
+			foreach (ISchemaTable table in tables)
+			{
+				List<ISchemaTable> deps = new List<ISchemaTable>(new ISchemaTable[] { table });
+				for (int index = 0; index < deps.Count; index++)
+				{
+					if (tableDeps.ContainsKey(deps[index]))
+						foreach (ISchemaTable dep in tableDeps[deps[index]])
+							if (!deps.Contains(dep))
+								deps.Add(dep);
+				}
+				ranks.Add(table, deps.Count);
+			}
+
 			tables.Sort(delegate(ISchemaTable a, ISchemaTable b)
 			{
-				// A table that another table references sorts before it. A table that is
-				// referenced by anything sorts before one that is not. Pairs with no direct link
+				// A table that another table references counts more than that table, and more than
+				// any table that nothing else references, so it sorts before both. Equal counts
 				// compare as equal.
-				return (tableDeps.ContainsKey(a) || tableDeps.ContainsKey(b)) ? (tableDeps.ContainsKey(a) ? ((tableDeps.ContainsKey(b) ? (tableDeps[a].Contains(b) ? -1 : (tableDeps[b].Contains(a) ? 1 : 0)) : -1 )) : 1 ) : 0;
+				return ranks[b].CompareTo(ranks[a]);
 			});
 		}
 
@@ -998,8 +1014,9 @@ namespace aspnet_genvistadb
 		{
 			foreach (SchemaTable table in tables)
 			{
+				// The table that CreateRelationships opens is disposed at once.
 				if (table.Relationships.Count > 0)
-					table.CreateRelationships(database);
+					table.CreateRelationships(database).Dispose();
 				// Every table's sub-step is completed, even tables with no relationships, so the
 				// DBInit step can reach 100.
 				reportProgress(0, new SubStepCompletedEventArgs("DBInit", table.Name));

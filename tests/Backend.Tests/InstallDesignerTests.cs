@@ -23,7 +23,7 @@ namespace Backend.Tests
 			Directory.Delete(this._folder, true);
 		}
 
-		private void Run(string program, string argument = "")
+		private int Run(string program, string argument = "")
 		{
 			ProcessStartInfo start = new ProcessStartInfo("mono", "\"" + program + "\" " + argument);
 			start.UseShellExecute = false;
@@ -35,12 +35,13 @@ namespace Backend.Tests
 			{
 				process.StandardOutput.ReadToEnd();
 				process.WaitForExit();
+				return process.ExitCode;
 			}
 		}
 
-		private void Install(string argument = "")
+		private int Install(string argument = "")
 		{
-			this.Run(Path.Combine(this._bin, "InstallDesigner.exe"), argument);
+			return this.Run(Path.Combine(this._bin, "InstallDesigner.exe"), argument);
 		}
 
 		private void Setup(string argument = "")
@@ -114,11 +115,11 @@ namespace Backend.Tests
 		public void InstallRegistersUnderEachVisualStudioAndUninstallRemovesIt()
 		{
 			this.Setup();
-			this.Install();
+			Assert.Equal(0, this.Install());
 			List<string> hive = this.Hive();
 			Assert.Empty(Entries(Root, "8.0", "9.0").Except(hive));
 
-			this.Install("/u");
+			Assert.Equal(0, this.Install("/u"));
 			Assert.Empty(Entries(Root, "8.0", "9.0").Intersect(this.Hive()));
 		}
 
@@ -153,7 +154,7 @@ namespace Backend.Tests
 		}
 
 		[Fact]
-		public void MissingProviderFileInstallsNothing()
+		public void MissingProviderFileInstallsNothingAndFails()
 		{
 			// The stand-in points the engine folder at its own folder, here one without the engine.
 			Directory.CreateDirectory(this._folder);
@@ -161,7 +162,7 @@ namespace Backend.Tests
 			File.Copy(Path.Combine(this._bin, "RegistrySetup.exe"), setup);
 			this.Run(setup);
 			List<string> before = this.Hive();
-			this.Install();
+			Assert.Equal(1, this.Install());
 			Assert.Equal(before, this.Hive());
 		}
 	}

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Windows.Forms;
+using System.Xml;
 using aspnet_genvistadb;
 using VistaDB;
 using VistaDB.DDA;
@@ -98,6 +99,29 @@ namespace Backend.Tests
 					Assert.True(schema["PropertyValueString"].AllowNull);
 				}
 			}
+		}
+
+		[Fact]
+		public void TablesAreCreatedAfterTheTablesTheyReference()
+		{
+			// Twenty tables listed last first, each referencing the one before it, one itself too.
+			string tables = "", keys = "";
+			for (int index = 19; index >= 0; index--)
+			{
+				tables += "<xs:element name='T" + index + "'><xs:complexType><xs:sequence><xs:element name='Id' msprop:vdbType='Int' msprop:description='' /></xs:sequence></xs:complexType></xs:element>";
+				keys += "<xs:unique name='PK_T" + index + "' msdata:PrimaryKey='true' msprop:key='Id'><xs:selector xpath='.//mstns:T" + index + "' /><xs:field xpath='mstns:Id' /></xs:unique>";
+				foreach (int parent in (index == 5) ? new int[] { 4, 5 } : (index > 0) ? new int[] { index - 1 } : new int[0])
+					keys += "<xs:keyref name='FK_T" + index + "_T" + parent + "' refer='PK_T" + parent + "' msprop:fk_description=''><xs:selector xpath='.//mstns:T" + index + "' /><xs:field xpath='mstns:Id' /></xs:keyref>";
+			}
+			XmlDocument schemaDom = new XmlDocument();
+			schemaDom.LoadXml("<DB><xs:schema xmlns:mstns='urn:db' xmlns:xs='http://www.w3.org/2001/XMLSchema' xmlns:msdata='urn:schemas-microsoft-com:xml-msdata' xmlns:msprop='urn:schemas-microsoft-com:xml-msprop'>"
+				+ "<xs:element name='DB' msdata:IsDataSet='true'><xs:complexType><xs:choice>" + tables + "</xs:choice></xs:complexType>" + keys + "</xs:element></xs:schema></DB>");
+
+			VistaDBWizard.DoWizard(this._file, schemaDom, (progress, state) => { });
+
+			using (IVistaDBDDA dda = VistaDBEngine.Connections.OpenDDA())
+			using (IVistaDBDatabase database = this.Open(dda))
+				Assert.Equal(Enumerable.Range(0, 20).Select(index => "T" + index), database.EnumTablesTyped());
 		}
 
 		private static readonly Guid App1 = Guid.NewGuid(), App2 = Guid.NewGuid(), User1 = Guid.NewGuid(), User2 = Guid.NewGuid(), Role1 = Guid.NewGuid();

@@ -88,8 +88,8 @@ namespace InstallDesigner
 		}
 
 		/// <summary>
-		/// All work runs in the constructor, and every exception is swallowed, so a failed install
-		/// or uninstall ends silently with no error code.
+		/// All work runs in the constructor. An exception stops it, is printed and sets the exit
+		/// code to 1, so a failed install or uninstall is reported.
 		/// </summary>
 		private Program(bool install)
 		{
@@ -126,15 +126,17 @@ namespace InstallDesigner
 					Uninstall(Prefix, "VisualStudio", StandardDataProviderGuid, StandardDataSourcesGuid, RegistryRootVS2008);
 				}
 			}
-			catch
+			catch (Exception e)
 			{
+				Console.Error.WriteLine("Error: " + e.Message);
+				Environment.ExitCode = 1;
 			}
 		}
 
 		/// <summary>
 		/// Reads the engine, compact engine, designer and data folders from the current user's
 		/// registry and gives each a trailing backslash, so file names can be appended directly. A
-		/// value that is absent stays null, and if the key itself is missing every path stays null.
+		/// value that is absent stays null; a missing key or an empty value throws, naming the key.
 		/// </summary>
 		private void SetupRegPathInfo()
 		{
@@ -172,8 +174,9 @@ namespace InstallDesigner
 							dataPath += "\\";
 				}
 			}
-			catch
+			catch (Exception e)
 			{
+				throw new InvalidOperationException("The engine folders could not be read from HKEY_CURRENT_USER\\" + regPath, e);
 			}
 		}
 
@@ -475,8 +478,8 @@ namespace InstallDesigner
 
 		/// <summary>
 		/// Mirrors Install, removing each entry only when it exists. The first exception stops all
-		/// later removals for this root, and the caller's second call, for the other root, still
-		/// runs.
+		/// later removals for this root, is printed and sets the exit code to 1, and the caller's
+		/// second call, for the other root, still runs.
 		/// </summary>
 		private void Uninstall(string Prefix,string keyname, Guid provider, Guid source, string RegRoot)
 		{
@@ -567,8 +570,10 @@ namespace InstallDesigner
 					}
 				}
 			}
-			catch
+			catch (Exception e)
 			{
+				Console.Error.WriteLine("Error: " + e.Message);
+				Environment.ExitCode = 1;
 			}
 		}
 
