@@ -236,8 +236,8 @@ namespace aspnet_genvistadb
 
 				// For these three types any maxLength from the schema is dropped, so the column is
 				// created and compared without a length.
-				if (this._type == (VistaDBType)6 || this._type == (VistaDBType)5
-					|| this._type == (VistaDBType)20)
+				if (this._type == VistaDBType.NText || this._type == VistaDBType.Text
+					|| this._type == VistaDBType.Image)
 					this._length = 0;
 
 				// Get the allow nulls setting
