@@ -193,9 +193,8 @@ namespace InstallDesigner
 			try
 			{
 				ManagementObjectSearcher searcher = new ManagementObjectSearcher("SELECT * FROM Win32_OperatingSystem");
-				System.Management.ManagementObjectCollection information = searcher.Get();
 
-				foreach (ManagementObject obj in information)
+				foreach (ManagementObject obj in searcher.Get())
 				{
 					string architecture = obj["OSArchitecture"].ToString();
 

@@ -36,8 +36,7 @@ namespace aspnet_genvistadb
 				// This looks the item up by its Name, which CreateItem set to Key. An item that
 				// was never added through a New* event is not found here, and a sub-step's item
 				// is looked up in its parent's group instead, as the list shows it only when open.
-				ListViewItem item = list.Items[Key];
-				this.UpdateItem(item);
+				this.UpdateItem(list.Items[Key]);
 			}
 
 			protected virtual ListViewItem CreateItem()
@@ -178,7 +177,7 @@ namespace aspnet_genvistadb
 				// The first sub-step turns a parent from None to CountOnly. An item is inserted
 				// into the visible list only when the parent is Open.
 				if (display == ProgressDisplayState.None)
-					display = (ProgressDisplayState)(parent.Tag = ProgressDisplayState.CountOnly);
+					parent.Tag = display = ProgressDisplayState.CountOnly;
 
 				if (display == ProgressDisplayState.Open)
 					list.Items.Insert(item.Group.Items[item.Group.Items.IndexOf(item) - 1].Index + 1, item);
@@ -988,7 +987,7 @@ namespace aspnet_genvistadb
 
 		private static void AlterTableStructuresPostMigrate(List<ISchemaTable> tables, IVistaDBDatabase database)
 		{
-			foreach (SchemaTable table in tables)
+			foreach (ISchemaTable table in tables)
 			{
 				// The second pass adds nullability, identities and indexes once the data is in
 				// place.
@@ -998,7 +997,7 @@ namespace aspnet_genvistadb
 
 		private static void CreateNewTables(List<ISchemaTable> tables, IVistaDBDatabase database, ProgressReporter reportProgress)
 		{
-			foreach (SchemaTable table in tables)
+			foreach (ISchemaTable table in tables)
 			{
 				using (IVistaDBTableSchema tableSchema = table.GenerateNewTable(database))
 				{
@@ -1012,7 +1011,7 @@ namespace aspnet_genvistadb
 
 		private static void CreateRelationships(List<ISchemaTable> tables, IVistaDBDatabase database, ProgressReporter reportProgress)
 		{
-			foreach (SchemaTable table in tables)
+			foreach (ISchemaTable table in tables)
 			{
 				// The table that CreateRelationships opens is disposed at once.
 				if (table.Relationships.Count > 0)
