@@ -645,9 +645,9 @@ namespace aspnet_genvistadb
 					// "Orders". A selector in any other form is matched as written.
 					if (tableName.StartsWith(".//mstns:"))
 						tableName = tableName.Substring(9);
-					Predicate<ISchemaTable> match = delegate(ISchemaTable match2)
+					Predicate<ISchemaTable> match = delegate(ISchemaTable table)
 					{
-						return match2.Name.Equals(tableName);
+						return table.Name.Equals(tableName);
 					};
 
 					ISchemaTable matchTable = tables.Find(match);
@@ -696,9 +696,9 @@ namespace aspnet_genvistadb
 					string tableName = selectorNode.Attributes["xpath"].Value;
 					if (tableName.StartsWith(".//mstns:"))
 						tableName = tableName.Substring(9);
-					Predicate<ISchemaTable> match = delegate(ISchemaTable match2)
+					Predicate<ISchemaTable> match = delegate(ISchemaTable table)
 					{
-						return match2.Name.Equals(tableName);
+						return table.Name.Equals(tableName);
 					};
 					ISchemaTable matchTable = tables.Find(match);
 					if (matchTable != null)
